@@ -174,6 +174,7 @@ namespace BTMidiConnector
             var result = BMIDI.Disconnect(Handle, BMIDI.PORT_DIR.INOUT);
             handleToInstanceMap.Remove(Handle);
             Handle = IntPtr.Zero;
+            IsConnected = false;
             return result;
         }
 

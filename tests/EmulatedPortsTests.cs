@@ -31,6 +31,7 @@ namespace BTMidiConnector.Tests
             Assert.Equal(sent, received);
 
             Assert.Equal(BMIDI.RESULT.OK, port.DisconnectPort());
+            Assert.False(port.IsConnected);
             Assert.Equal(BMIDI.RESULT.OK, port.RemovePort());
             Assert.Equal(BMIDI.RESULT.ERROR_PORT_DOES_NOT_EXIST, port.RemovePort());
         }
