@@ -3,7 +3,6 @@
 // carries the members that EmulatedPorts calls, and no others.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BTMidiConnector
 {
@@ -83,10 +82,10 @@ namespace BTMidiConnector
                     appPorts = new Dictionary<int, string>();
                     ports[appID] = appPorts;
                 }
-                var existing = appPorts.FirstOrDefault(p => p.Value == portName);
-                if (existing.Value != null)
+                int existing = GetPortIndexByName(appID, portName);
+                if (existing >= 0)
                 {
-                    portIndex = existing.Key;
+                    portIndex = existing;
                     return RESULT.OK;
                 }
                 int index = 0;
