@@ -98,12 +98,17 @@ namespace BTMidiConnector
 
         /// <summary>
         /// Clears Devices and creates a new watcher each time it runs; a watcher from an earlier
-        /// call is not stopped or unsubscribed here.
+        /// call is unsubscribed and stopped first.
         /// </summary>
         internal void StartBluetoothLEAdvertisementWatcher()
         {
             try
             {
+                if (bleWatcher != null)
+                {
+                    bleWatcher.Received -= OnAdvertisementReceived;
+                    bleWatcher.Stop();
+                }
                 Devices.Clear();
                 bleWatcher = new BluetoothLEAdvertisementWatcher();
                 // Active scanning sends scan requests, so local names carried only in scan
@@ -132,9 +137,12 @@ namespace BTMidiConnector
             var deviceName = args.Advertisement.LocalName;
 
             // Filter out devices that are already connected
-            if (connectedDevices.Contains(bluetoothAddress))
+            lock (connectedDevices)
             {
-                return;
+                if (connectedDevices.Contains(bluetoothAddress))
+                {
+                    return;
+                }
             }
 
             // Specific check for device names
@@ -157,7 +165,7 @@ namespace BTMidiConnector
                     var existingDevice = Devices.FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress);
                     if (existingDevice == null)
                     {
-                        var deviceInfo = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
+                        using var deviceInfo = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
                         var deviceInformation = deviceInfo?.DeviceInformation;
                         // The address is checked again after the await because another
                         // advertisement from the same device may already have added it. Devices
@@ -191,14 +199,17 @@ namespace BTMidiConnector
             // Specific check for device names
             if (specificDeviceNames.Contains(deviceName))
             {
-                if (!connectedDevices.Contains(bluetoothAddress))
+                lock (connectedDevices)
                 {
-                    connectedDevices.Add(bluetoothAddress);
-                    // Remove from Devices if present
-                    var deviceToRemove = Devices.FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress);
-                    if (deviceToRemove != null)
+                    if (!connectedDevices.Contains(bluetoothAddress))
                     {
-                        Devices.Remove(deviceToRemove);
+                        connectedDevices.Add(bluetoothAddress);
+                        // Remove from Devices if present
+                        var deviceToRemove = Devices.FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress);
+                        if (deviceToRemove != null)
+                        {
+                            Devices.Remove(deviceToRemove);
+                        }
                     }
                 }
             }
@@ -210,9 +221,12 @@ namespace BTMidiConnector
         /// </summary>
         public void OnDeviceDisconnected(ulong bluetoothAddress)
         {
-            if (connectedDevices.Contains(bluetoothAddress))
+            lock (connectedDevices)
             {
-                connectedDevices.Remove(bluetoothAddress);
+                if (connectedDevices.Contains(bluetoothAddress))
+                {
+                    connectedDevices.Remove(bluetoothAddress);
+                }
             }
         }
 

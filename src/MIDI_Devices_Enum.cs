@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Windows.Devices.Bluetooth;
@@ -172,7 +173,7 @@ namespace BTMidiConnector
             // Called with whatever Handle holds, including IntPtr.Zero when no connection was
             // made, and the handle is dropped from the map whatever the result.
             var result = BMIDI.Disconnect(Handle, BMIDI.PORT_DIR.INOUT);
-            handleToInstanceMap.Remove(Handle);
+            handleToInstanceMap.TryRemove(Handle, out _);
             Handle = IntPtr.Zero;
             IsConnected = false;
             return result;
@@ -222,7 +223,7 @@ namespace BTMidiConnector
         /// This map is static and shared by all instances. Entries are added on a successful
         /// connect and removed on disconnect.
         /// </summary>
-        private static Dictionary<IntPtr, EmulatedPorts> handleToInstanceMap = new Dictionary<IntPtr, EmulatedPorts>();
+        private static ConcurrentDictionary<IntPtr, EmulatedPorts> handleToInstanceMap = new ConcurrentDictionary<IntPtr, EmulatedPorts>();
     }
 
     public class MidiDeviceInfo

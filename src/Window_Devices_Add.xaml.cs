@@ -259,7 +259,7 @@ namespace BTMidiConnector
                 }
 
                 // Fallback: try to create from Bluetooth address
-                var device = await BluetoothLEDevice.FromBluetoothAddressAsync(deviceModel.BluetoothAddress);
+                using var device = await BluetoothLEDevice.FromBluetoothAddressAsync(deviceModel.BluetoothAddress);
                 if (device != null)
                 {
                     Console.WriteLine($"Found device via Bluetooth address: {deviceModel.Name}");
@@ -312,7 +312,8 @@ namespace BTMidiConnector
                 if (completedTask == timeoutTask)
                 {
                     Console.WriteLine("Custom pairing timed out, trying standard pairing");
-                    // Clean up and try standard pairing
+                    // Cancel the custom pairing, clean up and try standard pairing
+                    pairingTask.Cancel();
                     try { customPairing.PairingRequested -= CustomPairing_PairingRequested; } catch { }
                     
                     var standardResult = await deviceInfo.Pairing.PairAsync();
