@@ -165,8 +165,8 @@ namespace BTMidiConnector
                     var existingDevice = Devices.FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress);
                     if (existingDevice == null)
                     {
-                        using var deviceInfo = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
-                        var deviceInformation = deviceInfo?.DeviceInformation;
+                        using var bleDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress);
+                        var deviceInformation = bleDevice?.DeviceInformation;
                         // The address is checked again after the await because another
                         // advertisement from the same device may already have added it. Devices
                         // that do not resolve to a BluetoothLEDevice are skipped.
